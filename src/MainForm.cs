@@ -118,6 +118,14 @@ namespace Drametra
 
                 if (d.ContainsKey("sound") && d["sound"] is bool) sound = (bool)d["sound"];
                 if (d.ContainsKey("auto") && d["auto"] is bool) auto = (bool)d["auto"];
+                // The test address is checked again, so an edited file cannot point the window
+                // elsewhere.
+                string test = d.ContainsKey("testUrl") ? Game.Normalize(d["testUrl"] as string) : null;
+                if (test != null)
+                {
+                    testUrl = test;
+                    Game.Url = test;
+                }
             }
             catch { }
         }
@@ -776,7 +784,7 @@ namespace Drametra
             try
             {
                 var j = new JavaScriptSerializer();
-                var d = j.DeserializeObject(Get("https://launcher-stats.example/stats.json", 4000))
+                var d = j.DeserializeObject(Get(Config.StatsUrl, 4000))
                         as Dictionary<string, object>;
                 if (d == null || !d.ContainsKey("online") || !IsNumber(d["online"]) ||
                     !d.ContainsKey("updated"))
@@ -1101,6 +1109,8 @@ namespace Drametra
 
         private void PinGameUrl()
         {
+            // The program that starts after the update reads the game address from the settings.
+            SaveSettings();
         }
 
         private static Dictionary<string, object> Failed(string version, string reason)
@@ -1534,6 +1544,23 @@ namespace Drametra
 
         private void SetTestUrl(string raw)
         {
+            if (string.IsNullOrWhiteSpace(raw))
+            {
+                testUrl = "";
+                Game.Url = Game.DefaultUrl;
+            }
+            else
+            {
+                // An address Normalize refuses leaves everything as it was.
+                string url = Game.Normalize(raw);
+                if (url == null) return;
+                testUrl = url;
+                Game.Url = url;
+            }
+            SaveSettings();
+            ReRegisterFlag();
+            Push("setHost", json.Serialize(HostInfo()));
+            CheckServer();
         }
 
         private async void ReRegisterFlag()

@@ -53,8 +53,8 @@ namespace Drametra
 
         public static readonly string[] UpdateHosts =
         {
-            "play.launcher-updates.example",
-            "launcher-updates.example",
+            "play.gameportal.example",
+            "gameportal.example",
         };
 
         private static readonly Regex FileNameRe = new Regex(
@@ -318,7 +318,7 @@ namespace Drametra
             Directory.CreateDirectory(folder);
             // Trailing separator, so a sibling such as "stage2" cannot pass the prefix check
             // below.
-            string root = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             bool haveExe = false, haveIndex = false;
             long total = 0;
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -353,8 +353,8 @@ namespace Drametra
                     if (total > MaxUnpackedBytes)
                         throw new InvalidDataException("package too big when unpacked");
 
-                    // Zip names use '/', so they are turned into Windows paths before resolving.
-                    string dest = Path.GetFullPath(Path.Combine(folder, name.Replace('/', '\\')));
+                    // Zip names use '/', so they are turned into this system's paths before resolving.
+                    string dest = Path.GetFullPath(Path.Combine(folder, name.Replace('/', Path.DirectorySeparatorChar)));
                     // A name cannot step out of the stage folder.
                     if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException("path leaves the folder: " + Clip(name));

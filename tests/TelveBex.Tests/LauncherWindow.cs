@@ -18,16 +18,18 @@ namespace Drametra.Tests
     {
         public const string LauncherUrl = "https://launcher.drametra.local/index.html";
         private static readonly StringWriter output = new StringWriter();
+        // The synchronized writer locks itself while it writes; reads take the same lock.
+        private static readonly TextWriter writer = TextWriter.Synchronized(output);
         private readonly Thread thread;
         private readonly int mark;
         public readonly string Home;
         public MainForm Form;
         public CoreWebView2 Core;
-        public readonly List<string> Navigations = new List<string>();
+        private readonly List<string> navigations = new List<string>();
 
         static LauncherWindow()
         {
-            Console.SetOut(TextWriter.Synchronized(output));
+            Console.SetOut(writer);
         }
 
         // home: the data folder of an earlier window, to start the program again on its files.
@@ -36,7 +38,7 @@ namespace Drametra.Tests
             Home = home ?? NewFolder();
             // Mono reads XDG_DATA_HOME for LocalApplicationData at each call.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
-            lock (output) mark = output.GetStringBuilder().Length;
+            lock (writer) mark = output.GetStringBuilder().Length;
             thread = new Thread(delegate()
             {
                 Form = new MainForm();
@@ -45,7 +47,7 @@ namespace Drametra.Tests
                     var web = (WebView2)typeof(MainForm).GetField("web", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
                     web.CoreWebView2.NavigationStarting += delegate(object s, CoreWebView2NavigationStartingEventArgs e)
                     {
-                        if (!e.Cancel) lock (Navigations) Navigations.Add(e.Uri);
+                        if (!e.Cancel) lock (navigations) navigations.Add(e.Uri);
                     };
                     Core = web.CoreWebView2;
                 };
@@ -54,6 +56,12 @@ namespace Drametra.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Until(delegate { return Core != null && Core.Source == LauncherUrl; });
+        }
+
+        // The address of the last navigation the program let through.
+        public string LastNavigation
+        {
+            get { lock (navigations) return navigations[navigations.Count - 1]; }
         }
 
         public static string NewFolder()
@@ -81,7 +89,7 @@ namespace Drametra.Tests
         // What the stand-in printed since this window started.
         public string Output
         {
-            get { lock (output) return output.ToString().Substring(mark); }
+            get { lock (writer) return output.ToString().Substring(mark); }
         }
 
         // The first printed line that holds text, waiting for it up to the timeout.

@@ -85,7 +85,7 @@ namespace Drametra.Tests
                 Game.Url = "https://127.0.0.1:" + GameSite.FreePort() + "/";
                 w.Send("{\"cmd\":\"play\"}");
                 Assert.Contains(Game.Url + " (not found)", w.Line("document: https://127.0.0.1"));
-                LauncherWindow.Until(delegate { return w.Navigations[w.Navigations.Count - 1] == LauncherWindow.LauncherUrl; });
+                LauncherWindow.Until(delegate { return w.LastNavigation == LauncherWindow.LauncherUrl; });
                 Assert.Equal(FormBorderStyle.None, w.OnUi(delegate { return w.Form.FormBorderStyle; }));
             }
         }

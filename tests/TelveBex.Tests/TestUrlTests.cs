@@ -16,12 +16,12 @@ namespace Drametra.Tests
                 Assert.Contains("\"gameHost\":\"abc-def.trycloudflare.com\"", w.Line("setHost("));
                 Assert.Contains("document script 3: if(location.hostname===\"abc-def.trycloudflare.com\")", w.Line("document script 3"));
                 w.Send("{\"cmd\":\"play\"}");
-                Assert.Equal("https://abc-def.trycloudflare.com/", w.Navigations[w.Navigations.Count - 1]);
+                Assert.Equal("https://abc-def.trycloudflare.com/", w.LastNavigation);
             }
             using (var w = new LauncherWindow(home))
             {
                 w.Send("{\"cmd\":\"play\"}");
-                Assert.Equal("https://abc-def.trycloudflare.com/", w.Navigations[w.Navigations.Count - 1]);
+                Assert.Equal("https://abc-def.trycloudflare.com/", w.LastNavigation);
             }
         }
 

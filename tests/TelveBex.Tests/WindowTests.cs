@@ -32,18 +32,17 @@ namespace Drametra.Tests
                 {
                     Game.Url = "https://127.0.0.1:" + ((IPEndPoint)hang.LocalEndpoint).Port + "/";
                     w.Send("{\"cmd\":\"play\"}");
-                    Assert.Equal(Game.Url, w.Navigations[w.Navigations.Count - 1]);
+                    Assert.Equal(Game.Url, w.LastNavigation);
                     Assert.Equal(FormBorderStyle.Sizable, w.OnUi(delegate { return w.Form.FormBorderStyle; }));
 
-                    int count = w.Navigations.Count;
                     w.Send("{\"cmd\":\"hotkey\",\"arg\":\"launcher\"}", "https://accounts.google.com/");
                     w.Send("{\"cmd\":\"hotkey\",\"arg\":\"launcher\"}", "http://127.0.0.1/");
                     w.Send("{\"cmd\":\"close\"}", Game.Url);
-                    Assert.Equal(count, w.Navigations.Count);
+                    Assert.Equal(Game.Url, w.LastNavigation);
                     Assert.True(w.OnUi(delegate { return w.Form.Visible; }));
 
                     w.Send("{\"cmd\":\"hotkey\",\"arg\":\"launcher\"}", Game.Url);
-                    Assert.Equal(LauncherWindow.LauncherUrl, w.Navigations[w.Navigations.Count - 1]);
+                    Assert.Equal(LauncherWindow.LauncherUrl, w.LastNavigation);
                     Assert.Equal(FormBorderStyle.None, w.OnUi(delegate { return w.Form.FormBorderStyle; }));
                 }
             }

@@ -13,9 +13,7 @@ namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2HostResourceAccessKind
     {
-        Deny,
-        Allow,
-        DenyCors
+        Allow
     }
 
     public enum CoreWebView2WebErrorStatus

@@ -51,6 +51,7 @@ namespace Drametra
         private bool forceRetry;
         private string justUpdated;
         private string rolledBackFrom;
+        private bool confirmed;
 
         private static readonly string[] OtherHosts =
         {
@@ -198,6 +199,8 @@ namespace Drametra
             {
                 FormBorderStyle = prevBorder;
                 Bounds = prevBounds;
+                // Play or the way back may have come while fullscreen; the border follows the mode.
+                SetMode(inGame);
             }
         }
 
@@ -898,8 +901,8 @@ namespace Drametra
 
         private void CheckServer()
         {
-            // Runs on every check so a restart after an update is confirmed as early as the
-            // launcher page is ready.
+            // Called on every check and acts on the first, so a restart after an update is
+            // confirmed as early as the launcher page is ready.
             ConfirmStart();
             // Only one pipeline runs at a time; a request during a run is folded into a single
             // rerun afterwards.
@@ -1235,6 +1238,9 @@ namespace Drametra
         // the size the installer gave it.
         private void ConfirmStart()
         {
+            // Once is enough: the notice and the clean-up would otherwise repeat on every check.
+            if (confirmed) return;
+            confirmed = true;
             try
             {
                 if (File.Exists(PendingFile))

@@ -1135,8 +1135,8 @@ namespace Drametra
             try
             {
                 if (!File.Exists(FailedFile)) return false;
-                var j = File.ReadAllText(FailedFile, Encoding.UTF8);
-                var d = new JavaScriptSerializer().DeserializeObject(j) as Dictionary<string, object>;
+                var text = File.ReadAllText(FailedFile, Encoding.UTF8);
+                var d = new JavaScriptSerializer().DeserializeObject(text) as Dictionary<string, object>;
                 return d != null && d.ContainsKey("version") && d["version"] as string == version;
             }
             catch { return false; }
@@ -1321,18 +1321,18 @@ namespace Drametra
             long total = 0;
             try
             {
-                var oj = new JavaScriptSerializer();
+                var j = new JavaScriptSerializer();
                 // Two tries: when the plan names a different build than the one published, it
                 // waits 2 seconds and reads both again.
                 for (int i = 0; i < 2 && build == null; i++)
                 {
-                    var v = oj.DeserializeObject(Get(nav + "version.json", 5000)) as Dictionary<string, object>;
+                    var v = j.DeserializeObject(Get(nav + "version.json", 5000)) as Dictionary<string, object>;
                     string published = (v != null && v.ContainsKey("build")) ? v["build"] as string : null;
                     // Any malformed answer ends the whole warm-up at once, rather than trying
                     // again.
                     if (published == null || !BuildRe.IsMatch(published)) return;
 
-                    var w = oj.DeserializeObject(Get(nav + "launcher/warm.json", 6000)) as Dictionary<string, object>;
+                    var w = j.DeserializeObject(Get(nav + "launcher/warm.json", 6000)) as Dictionary<string, object>;
                     if (w == null || !w.ContainsKey("build") || !(w["build"] is string) || !w.ContainsKey("files")) return;
                     if ((string)w["build"] != published)
                     {

@@ -233,17 +233,17 @@ namespace Drametra
                     throw new IOException("status " + (int)resp.StatusCode);
                 using (Stream s = resp.GetResponseStream())
                 {
-                    MemoryStream ms2 = new MemoryStream();
+                    MemoryStream body = new MemoryStream();
                     byte[] buf = new byte[4096];
                     int got;
                     while ((got = s.Read(buf, 0, buf.Length)) > 0)
                     {
-                        ms2.Write(buf, 0, got);
+                        body.Write(buf, 0, got);
                         // The check runs after each read, so at most one 4 KB buffer past the
                         // limit is ever held.
-                        if (ms2.Length > maxBytes) throw new IOException("too long");
+                        if (body.Length > maxBytes) throw new IOException("too long");
                     }
-                    return Encoding.UTF8.GetString(ms2.ToArray());
+                    return Encoding.UTF8.GetString(body.ToArray());
                 }
             }
         }
@@ -417,12 +417,12 @@ namespace Drametra
             string exe = Path.Combine(installDir, ExeName);
             string exeOld = exe + ".old";
             string exeBad = exe + ".bad";
-            string akl = Path.Combine(installDir, "launcher");
-            string aklOld = akl + ".old";
+            string launcherDir = Path.Combine(installDir, "launcher");
+            string launcherDirOld = launcherDir + ".old";
 
             // The last update's copies must already be gone, or nothing below can work.
             RemoveLeftovers(installDir, false);
-            if (File.Exists(exeOld) || Directory.Exists(aklOld))
+            if (File.Exists(exeOld) || Directory.Exists(launcherDirOld))
                 throw new IOException("the files of an earlier update are still in use");
 
             // The exe is moved aside rather than overwritten: a running Windows exe can be renamed
@@ -441,8 +441,8 @@ namespace Drametra
             try
             {
                 // A first install may have no launcher folder, which leaves nothing to put aside.
-                if (Directory.Exists(akl)) Directory.Move(akl, aklOld);
-                Directory.Move(Path.Combine(stage, "launcher"), akl);
+                if (Directory.Exists(launcherDir)) Directory.Move(launcherDir, launcherDirOld);
+                Directory.Move(Path.Combine(stage, "launcher"), launcherDir);
             }
             catch
             {
@@ -451,8 +451,8 @@ namespace Drametra
                 {
                     // The folder is put back only if it was really moved and the new one never
                     // arrived.
-                    if (!Directory.Exists(akl) && Directory.Exists(aklOld))
-                        Directory.Move(aklOld, akl);
+                    if (!Directory.Exists(launcherDir) && Directory.Exists(launcherDirOld))
+                        Directory.Move(launcherDirOld, launcherDir);
                 }
                 catch { }
                 try
@@ -475,9 +475,9 @@ namespace Drametra
             string exe = Path.Combine(installDir, ExeName);
             string exeOld = exe + ".old";
             string exeBad = exe + ".bad";
-            string akl = Path.Combine(installDir, "launcher");
-            string aklOld = akl + ".old";
-            string aklBad = akl + ".bad";
+            string launcherDir = Path.Combine(installDir, "launcher");
+            string launcherDirOld = launcherDir + ".old";
+            string launcherDirBad = launcherDir + ".bad";
             // The exe and the folder are restored apart, so one failing does not block the other.
             bool clean = true;
             try
@@ -497,11 +497,11 @@ namespace Drametra
             }
             try
             {
-                if (Directory.Exists(aklOld))
+                if (Directory.Exists(launcherDirOld))
                 {
-                    if (Directory.Exists(aklBad)) Directory.Delete(aklBad, true);
-                    if (Directory.Exists(akl)) Directory.Move(akl, aklBad);
-                    Directory.Move(aklOld, akl);
+                    if (Directory.Exists(launcherDirBad)) Directory.Delete(launcherDirBad, true);
+                    if (Directory.Exists(launcherDir)) Directory.Move(launcherDir, launcherDirBad);
+                    Directory.Move(launcherDirOld, launcherDir);
                 }
             }
             catch

@@ -33,7 +33,7 @@ namespace Drametra
         private Rectangle prevBounds;
         private FormBorderStyle prevBorder;
         private string size = "1280x720";
-        private string launcherUrl = "https://launcher.drametra.local/index.html";
+        private string launcherUrl = "https://" + Config.LauncherHost + "/index.html";
 
         private bool sound = true;
         private bool auto;
@@ -55,7 +55,7 @@ namespace Drametra
 
         private static readonly string[] OtherHosts =
         {
-            "launcher.drametra.local",
+            Config.LauncherHost,
             "accounts.google.com",
             "apis.google.com",
             "www.gstatic.com",
@@ -248,7 +248,7 @@ namespace Drametra
             base.OnHandleCreated(e);
             IntPtr menu = Native.GetSystemMenu(Handle, false);
             Native.AppendMenu(menu, Native.MF_SEPARATOR, 0, null);
-            Native.AppendMenu(menu, 0, Native.SC_LAUNCHER, "\u0e01\u0e25\u0e31\u0e1a\u0e2b\u0e19\u0e49\u0e32 Launcher\tCtrl+Shift+L");
+            Native.AppendMenu(menu, Native.MF_STRING, Native.SC_LAUNCHER, "\u0e01\u0e25\u0e31\u0e1a\u0e2b\u0e19\u0e49\u0e32 Launcher\tCtrl+Shift+L");
         }
 
         protected override void WndProc(ref Message m)
@@ -336,7 +336,7 @@ namespace Drametra
             // Serves the launcher's own pages from the "launcher" folder next to the program under
             // this host name, so they count as an https origin.
             core.SetVirtualHostNameToFolderMapping(
-            "launcher.drametra.local", dir, CoreWebView2HostResourceAccessKind.Allow);
+            Config.LauncherHost, dir, CoreWebView2HostResourceAccessKind.Allow);
 
             // Runs in every new document of the top frame only; F11 and Ctrl+Shift+L come back as
             // "hotkey" messages because the page holds the keyboard while the game runs.
@@ -386,7 +386,7 @@ namespace Drametra
                 };
                 go.Click += delegate
                 {
-                    OpenExternal("https://developer.microsoft.com/microsoft-edge/webview2/");
+                    OpenExternal(Config.WebView2Page);
                 };
                 var close = new Button
                 {
@@ -421,7 +421,7 @@ namespace Drametra
         private static bool IsLauncherOrigin(Uri u)
         {
             return u.Scheme == "https" &&
-            string.Equals(u.Host, "launcher.drametra.local", StringComparison.OrdinalIgnoreCase);
+            string.Equals(u.Host, Config.LauncherHost, StringComparison.OrdinalIgnoreCase);
         }
 
         private static bool IsOwnOrigin(Uri u)
@@ -705,7 +705,7 @@ namespace Drametra
 
         private static string Agent
         {
-            get { return "DrametraLauncher/0.1.3"; }
+            get { return "DrametraLauncher/" + Config.Version; }
         }
 
         private static string Get(string url, int ms)
@@ -747,10 +747,10 @@ namespace Drametra
                     // openAt is taken from the server only when it is numeric, otherwise the
                     // configured time.
                     object openAt = (r.ContainsKey("openAt") && IsNumber(r["openAt"]))
-                        ? r["openAt"] : (object)Config.OpenAtMs;
+                        ? r["openAt"] : Config.OpenAtMs;
                     object online = open ? FetchOnline() : null;
                     return j.Serialize(new Dictionary<string, object>
-                    { { "open", open }, { "openAt", openAt }, { "online", online }, { "version", "0.1.3" } });
+                    { { "open", open }, { "openAt", openAt }, { "online", online }, { "version", Config.Version } });
                 }
             }
             catch { }
@@ -761,7 +761,7 @@ namespace Drametra
                 return new JavaScriptSerializer().Serialize(new Dictionary<string, object>
                 {
                     { "open", false }, { "openAt", opn }, { "online", null },
-                    { "version", "0.1.3" }
+                    { "version", Config.Version }
                 });
             }
             // Returns the text "null" when the site does not answer, which the page receives as no
@@ -771,7 +771,7 @@ namespace Drametra
             return new JavaScriptSerializer().Serialize(new Dictionary<string, object>
             {
                 { "open", true }, { "openAt", opn }, { "online", FetchOnline() },
-                { "version", "0.1.3" }
+                { "version", Config.Version }
             });
         }
 
@@ -863,7 +863,7 @@ namespace Drametra
                 // The log starts over once it passes 64 KB, so it never grows without bound.
                 if (File.Exists(path) && new FileInfo(path).Length > 65536) File.Delete(path);
                 File.AppendAllText(path,
-                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " v0.1.3 " + line + "\r\n", Encoding.UTF8);
+                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " v" + Config.Version + " " + line + "\r\n", Encoding.UTF8);
             }
             catch { }
         }
@@ -894,7 +894,7 @@ namespace Drametra
             catch { }
             return new Dictionary<string, object>
             {
-                { "version", "0.1.3" }, { "tag", "OBT" }, { "channel", "obt" },
+                { "version", Config.Version }, { "tag", Config.Tag }, { "channel", Config.Channel },
                 { "testLink", false }, { "testUrl", testUrl }, { "gameHost", gameHost }
             };
         }
@@ -969,7 +969,7 @@ namespace Drametra
         private bool UpdateLauncher()
         {
             string baseUrl = Config.UpdateBaseUrl;
-            var mUrl = baseUrl + "manifest-obt.json";
+            var mUrl = baseUrl + "manifest-" + Config.Channel + ".json";
             if (!Updater.UrlAllowed(mUrl, Config.DebugLocal)) return false;
 
             UpdateInfo info;
@@ -977,7 +977,7 @@ namespace Drametra
             {
                 // The ticks suffix makes each request unique so a cached manifest is not reused.
                 var text = Updater.GetText(mUrl + "?t=" + DateTime.UtcNow.Ticks, 6000, 16384, Agent);
-                info = Updater.ParseManifest(text, "obt");
+                info = Updater.ParseManifest(text, Config.Channel);
             }
             catch (Exception e)
             {
@@ -989,7 +989,7 @@ namespace Drametra
                 Log("the update manifest is not well formed: ignored");
                 return false;
             }
-            if (!Updater.IsNewer(info.Version, "0.1.3")) return false;
+            if (!Updater.IsNewer(info.Version, Config.Version)) return false;
 
             bool retry = forceRetry;
             forceRetry = false;
@@ -1091,7 +1091,7 @@ namespace Drametra
                 File.WriteAllText(PendingFile,
                     new JavaScriptSerializer().Serialize(new Dictionary<string, object>
                     {
-                        { "from", "0.1.3" }, { "to", info.Version },
+                        { "from", Config.Version }, { "to", info.Version },
                         { "at", DateTime.UtcNow.ToString("o") }
                     }), Encoding.UTF8);
             }
@@ -1103,10 +1103,9 @@ namespace Drametra
             });
             // Gives the page time to show "restarting" before the window goes away.
             Thread.Sleep(1300);
-            string ver = info.Version;
             // This runs on a worker thread; the restart touches the window, so it is posted to the
             // UI thread.
-            BeginInvoke(new Action(delegate { RestartInto(ver); }));
+            BeginInvoke(new Action(delegate { RestartInto(info.Version); }));
             return true;
         }
 
@@ -1151,7 +1150,7 @@ namespace Drametra
         // is running, or puts it back if it never does.
         private void RestartInto(string ver)
         {
-            string exe = Path.Combine(Config.InstallDir, "TelveBex.exe");
+            string exe = Path.Combine(Config.InstallDir, Updater.ExeName);
             // The browser is closed first so the new program can open the same profile folder.
             try { web.Dispose(); } catch { }
             Hide();
@@ -1177,7 +1176,7 @@ namespace Drametra
 
         private static void Supervise(Process p, string ver)
         {
-            string exe = Path.Combine(Config.InstallDir, "TelveBex.exe");
+            string exe = Path.Combine(Config.InstallDir, Updater.ExeName);
             string flag = Path.Combine(Config.UpdateDir, "ok-" + ver + ".flag");
             // Waits up to 100 rounds of 500 ms, about 50 seconds, for the new program's ok flag;
             // it stops early when the child exits.
@@ -1250,7 +1249,7 @@ namespace Drametra
                     string to = (d != null && d.ContainsKey("to")) ? d["to"] as string : null;
                     // The flag is written only when this build is the version the pending record
                     // expected; the pending file is removed either way.
-                    if (to == "0.1.3")
+                    if (to == Config.Version)
                     {
                         File.WriteAllText(Path.Combine(Config.UpdateDir, "ok-" + to + ".flag"), "ok", Encoding.UTF8);
                         justUpdated = to;
